@@ -62,7 +62,7 @@ namespace Framework.Project.Designer.Publishing.SingleExecutable.Tests
         [InlineData("entry", "Invalid package entry file.")]
         public void RefusesADamagedOrUnsafePackage(string damage, string message)
         {
-            DefaultLauncher.Value.ToString();
+            _ = DefaultLauncher.Value; // builds the sample program that the payload carries
             byte[] program = File.ReadAllBytes(Path.Combine(SampleFolder, "bin", "Debug", "net48", "SampleApplication.exe"));
             byte[] greeting = Encoding.UTF8.GetBytes("Hello");
             string fingerprint = damage == "fingerprint" ? "abc" : new string('A', 64);
@@ -117,7 +117,8 @@ namespace Framework.Project.Designer.Publishing.SingleExecutable.Tests
 
         private static string[] Lines(string output) { return output.Replace("\r", "").TrimEnd('\n').Split('\n'); }
 
-        // Builds src/BundleLauncher.csproj as a user does and returns the launcher's path.
+        // Builds src/BundleLauncher.csproj as a user does and returns the launcher's path. A build
+        // with properties (a payload of the test's) goes to the launcher's folder, not to src/bin.
         private static string Build(string launcher, params string[] properties)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Root, RedirectStandardOutput = true };
