@@ -14,7 +14,6 @@ namespace Framework.Project.Designer.Publishing.SingleExecutable
         {
             try
             {
-                string executablePath = typeof(BundleLauncher).Assembly.Location;
                 using (BundlePackage package = new BundlePackage())
                 {
                     return package.RunExtracted(args);
