@@ -48,9 +48,8 @@ namespace Framework.Project.Designer.Publishing.SingleExecutable
             }
             // Disposing the archive also closes the resource stream.
             this.archive = new ZipArchive(stream, ZipArchiveMode.Read, false);
-            XmlDocument safeManifest = new XmlDocument();
-            safeManifest.XmlResolver = null;
-            this.manifest = safeManifest;
+            this.manifest = new XmlDocument();
+            this.manifest.XmlResolver = null;
             using (Stream manifestStream = this.archive.GetEntry("bundle-manifest.xml").Open())
             {
                 // With DTDs prohibited and no resolver, nothing outside the manifest is read while
