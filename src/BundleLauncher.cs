@@ -107,7 +107,7 @@ namespace Framework.Project.Designer.Publishing.SingleExecutable
                             continue;
                         }
 
-                        byte[] body = ReadOptional(filePart.GetAttribute("path"));
+                        byte[] body = ReadOptional(relativePath);
                         using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
                         {
                             // The bytes are checked in memory before anything is written. A
